@@ -177,6 +177,8 @@ public static class LegPose
         if (lt == null) lt = FindDeep(_legsIk, "LegTargets", MaxDepth);
         if (lt == null) lt = FindChild(_legsIk.parent, "LegTargets");
         if (lt == null) lt = FindChild(root, "LegTargets");
+        _rTarget = FindChild(lt, "RLegTarget");
+        _lTarget = FindChild(lt, "LLegTarget");
 
         MelonLogger.Msg($"[SlideMod] LegPose: LegsIK={Path(_legsIk)}");
         MelonLogger.Msg($"[SlideMod] LegPose: FootRPoint={Path(_rFoot)}");

@@ -6,6 +6,8 @@ using MelonLoader;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(PowerSlide.SlideMod), "SlideMod", "0.15.1", null)]
+
 namespace PowerSlide;
 
 /// <summary>
@@ -499,6 +501,11 @@ public sealed class SlideMod : MelonMod
 
     public override void OnLateUpdate()
     {
+        if (_sliding && _legPose.Value)
+        {
+            LegPose.Apply(_body, _legPoseWrite.Value, _legPoseAir.Value, _legPoseFront.Value, _legPoseSide.Value, _legPoseDrop.Value,
+                _legPoseUnder.Value, _legPoseUnderDrop.Value, _legPoseHintLift.Value, _legPoseFlip.Value, _verbose.Value);
+        }
     }
 
     /// <summary>
@@ -2398,9 +2405,8 @@ public sealed class SlideMod : MelonMod
         found = ProbeSound(Path.Combine(modDir, name));
         if (found != null) return found;
 
-        // The deep search uses the bare name with no .wav added, so it only finds a name given
-        // with its extension.
-        return SearchSound(modDir, name, 4);
+        // The deep search adds .wav to a name given without an extension, as ProbeSound does.
+        return SearchSound(modDir, HasExtension(name) ? name : name + ".wav", 4);
     }
 
     private string ProbeSound(string path)
