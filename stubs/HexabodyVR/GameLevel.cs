@@ -68,20 +68,16 @@ namespace Il2CppHexabodyVR.PlayerController
             animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "PlayerLegs" };
             animator.avatar = new Avatar { name = "PlayerAvatar" };
             var hips = Node("Hips", model, new Vector3(0f, 0.95f, 0f));
-            animator.avatar.humanBones[HumanBodyBones.Hips] = "Hips";
             var bones = new System.Collections.Generic.List<Transform> { hips };
             foreach (var side in new[] { "Left", "Right" })
             {
                 var upper = Node(side + "UpperLeg", hips, new Vector3(side == "Left" ? -0.1f : 0.1f, 0f, 0f));
                 var lower = Node(side + "LowerLeg", upper, new Vector3(0f, -0.42f, 0f));
                 var foot = Node(side + "Foot", lower, new Vector3(0f, -0.4f, 0f));
-                var toes = Node(side + "Toes", foot, new Vector3(0f, -0.05f, 0.12f));
-                bones.AddRange(new[] { upper, lower, foot, toes });
-                animator.avatar.humanBones[side == "Left" ? HumanBodyBones.LeftUpperLeg : HumanBodyBones.RightUpperLeg] = upper.name;
-                animator.avatar.humanBones[side == "Left" ? HumanBodyBones.LeftLowerLeg : HumanBodyBones.RightLowerLeg] = lower.name;
-                animator.avatar.humanBones[side == "Left" ? HumanBodyBones.LeftFoot : HumanBodyBones.RightFoot] = foot.name;
-                animator.avatar.humanBones[side == "Left" ? HumanBodyBones.LeftToes : HumanBodyBones.RightToes] = toes.name;
+                bones.AddRange(new[] { upper, lower, foot, Node(side + "Toes", foot, new Vector3(0f, -0.05f, 0.12f)) });
             }
+            // Each bone is named as the human bone it stands for.
+            foreach (var bone in bones) animator.avatar.humanBones[System.Enum.Parse<HumanBodyBones>(bone.name)] = bone.name;
             var skin = Node("LegsMesh", model, Vector3.zero).gameObject.AddComponent<SkinnedMeshRenderer>();
             skin.bones = bones.ToArray();
             skin.rootBone = hips;
