@@ -30,6 +30,10 @@ public static class LegPose
     private static Vector3 _wroteL;
     private static Vector3 _wroteRt;
     private static Vector3 _wroteLt;
+    // The knee hint's local position before the lift, and after it. Kept across Reset, so a hint
+    // that still holds the last lift is not lifted again on the next slide.
+    private static Vector3 _lHintRest;
+    private static Vector3 _wroteLh;
     private static bool _trackFeet;
     private static bool _trackTargets;
     private static int _feetHeld;
@@ -62,7 +66,7 @@ public static class LegPose
         // both.
         if (writeMode > 3) writeMode = 3;
         if (!allowAir && !body.IsGrounded) { Status = "пропуск: не на земле (LegPoseAir=0)"; return; }
-        if (!EnsureNodes(body)) { Status = "не нашёл узлы LegsIK"; return; }
+        if (!EnsureNodes(body) && (writeMode != 2 || _legsIk == null)) { Status = "не нашёл узлы LegsIK"; return; }
 
         Vector3 o = _legsIk.position;
         Vector3 fwd = _legsIk.forward;
@@ -95,8 +99,13 @@ public static class LegPose
 
             if (hintLift > 0f && _rHint != null && _lHint != null)
             {
+                // The lift starts from the unlifted position: the hint's own, or the one before the
+                // last lift while the hint still holds it, so the lift does not add up frame by frame.
+                if ((_lHint.localPosition - _wroteLh).sqrMagnitude > Epsilon * Epsilon) _lHintRest = _lHint.localPosition;
+                _lHint.localPosition = _lHintRest;
                 Vector3 k = _lHint.position + up * hintLift;
                 _lHint.position = k;
+                _wroteLh = _lHint.localPosition;
             }
         }
 
@@ -153,7 +162,7 @@ public static class LegPose
     {
         // Node lookup runs once until Reset. A failed lookup is cached too, so later calls return
         // false without searching the rig again.
-        if (_resolved) return _legsIk != null;
+        if (_resolved) return _legsIk != null && _rFoot != null && _lFoot != null;
         _resolved = true;
 
         Transform root = body.transform.root;
@@ -187,8 +196,8 @@ public static class LegPose
         MelonLogger.Msg($"[SlideMod] LegPose: RLegTarget={Path(_rTarget)}");
         MelonLogger.Msg($"[SlideMod] LegPose: LLegTarget={Path(_lTarget)}");
 
-        // Apply always writes the foot points in modes 1 and 3, so both must exist. Otherwise the
-        // whole pose is disabled until Reset.
+        // Apply always writes the foot points in modes 1 and 3, so both must exist. Otherwise those
+        // modes are disabled until Reset, and mode 2 writes the targets alone.
         if (_rFoot == null || _lFoot == null)
         {
             MelonLogger.Warning("[SlideMod] LegPose: нет концевых точек IK, нужен режим записи в LegTargets");

@@ -138,6 +138,8 @@ public class JobTests : Harness
     {
         Load("LegPose = true\nLegPoseWrite = " + mode + "\n");
         Vector3 before = Node(untouched).position;
+        Transform hint = Node("LegL").Find("IKHint");
+        float hintRest = hint.position.y;
         StartSlide();
         // LegsIK stands at (0, 0.95, 0) facing +z: the straight leg goes 0.55 ahead, 0.10 right,
         // 0.72 down; the tucked one 0.10 ahead, 0.04 left, 0.36 down.
@@ -146,6 +148,8 @@ public class JobTests : Harness
         Assert.Equal(before, Node(untouched).position);
 
         Frames(160);
+        // Mode 1 lifts the tucked leg's knee hint by LegPoseHintLift once, however many frames it runs.
+        Assert.Equal(hintRest + (mode == 1 ? 0.55f : 0f), hint.position.y, 4);
         Assert.Contains("[SlideMod] LegPose: режим " + mode, Log.ToString());
         Assert.Contains((mode == 1 ? "FootPoint" : "LegTarget") + " удержал", Log.ToString());
     }

@@ -195,10 +195,12 @@ public class RigRuleTests : Harness
     [InlineData("LegPoseWrite = 0\n", "", "LegPoseWrite=0")]
     [InlineData("", "no LegsIK", "не нашёл узлы LegsIK")]
     [InlineData("", "in the air", "пропуск: не на земле")]
+    [InlineData("", "no left foot point", "не нашёл узлы LegsIK")]
     public void TheLegPoseWritesNothingWithModeZeroWithoutLegsIkOrInTheAir(string settings, string rig, string status)
     {
         Load("LegPose = true\n" + settings);
         if (rig == "no LegsIK") Node("LegsIK").name = "Legs";
+        if (rig == "no left foot point") Node("FootLPoint").name = "Foot";
         StartSlide();
         var foot = Node("FootRPoint");
         foot.position = new Vector3(9f, 9f, 9f);
