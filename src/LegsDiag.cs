@@ -388,22 +388,22 @@ namespace PowerSlide
         /// </summary>
         static string ColliderParams(Collider c)
         {
-            var s = c as SphereCollider;
+            var s = c.TryCast<SphereCollider>();
             if (s != null) return "radius=" + F(s.radius) + " center=" + V3(s.center);
-            var cap = c as CapsuleCollider;
+            var cap = c.TryCast<CapsuleCollider>();
             if (cap != null) return "radius=" + F(cap.radius) + " height=" + F(cap.height)
                 + " direction=" + cap.direction + " center=" + V3(cap.center);
-            var box = c as BoxCollider;
+            var box = c.TryCast<BoxCollider>();
             if (box != null) return "size=" + V3(box.size) + " center=" + V3(box.center);
             return "";
         }
 
         static string ColliderKind(Collider c)
         {
-            if (c is SphereCollider) return "SphereCollider";
-            if (c is CapsuleCollider) return "CapsuleCollider";
-            if (c is BoxCollider) return "BoxCollider";
-            if (c is MeshCollider) return "MeshCollider";
+            if (c.TryCast<SphereCollider>() != null) return "SphereCollider";
+            if (c.TryCast<CapsuleCollider>() != null) return "CapsuleCollider";
+            if (c.TryCast<BoxCollider>() != null) return "BoxCollider";
+            if (c.TryCast<MeshCollider>() != null) return "MeshCollider";
             return "Collider";
         }
 
@@ -411,12 +411,12 @@ namespace PowerSlide
         {
             // A renderer type that matches none of these is reported under the base name
             // "Renderer".
-            if (r is SkinnedMeshRenderer) return "SkinnedMeshRenderer";
-            if (r is ParticleSystemRenderer) return "ParticleSystemRenderer";
-            if (r is LineRenderer) return "LineRenderer";
-            if (r is TrailRenderer) return "TrailRenderer";
-            if (r is MeshRenderer) return "MeshRenderer";
-            if (r is SpriteRenderer) return "SpriteRenderer";
+            if (r.TryCast<SkinnedMeshRenderer>() != null) return "SkinnedMeshRenderer";
+            if (r.TryCast<ParticleSystemRenderer>() != null) return "ParticleSystemRenderer";
+            if (r.TryCast<LineRenderer>() != null) return "LineRenderer";
+            if (r.TryCast<TrailRenderer>() != null) return "TrailRenderer";
+            if (r.TryCast<MeshRenderer>() != null) return "MeshRenderer";
+            if (r.TryCast<SpriteRenderer>() != null) return "SpriteRenderer";
             return "Renderer";
         }
 
@@ -447,7 +447,7 @@ namespace PowerSlide
             for (int i = 0; i < comps.Length; i++)
             {
                 if (i > 0) sb.Append(", ");
-                sb.Append(comps[i] == null ? "null" : comps[i].GetType().Name);
+                sb.Append(comps[i] == null ? "null" : comps[i].GetIl2CppType().Name);
             }
             sb.AppendLine("]");
 

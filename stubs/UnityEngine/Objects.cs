@@ -8,7 +8,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    public class Object
+    public class Object : Il2CppSystem.Object
     {
         internal bool destroyed;
 
