@@ -969,15 +969,15 @@ public sealed class SlideMod : MelonMod
         // the same layer as those objects.
         if (_dustCam != null && _dustLayer < 0)
         {
-            Transform damageOverlay = _dustCam.transform.Find("DamageOverlay");
-            if (damageOverlay == null)
+            Transform overlay = _dustCam.transform.Find("DamageOverlay");
+            if (overlay == null)
             {
-                damageOverlay = _dustCam.transform.Find("FadeToBlack");
+                overlay = _dustCam.transform.Find("FadeToBlack");
             }
 
-            if (damageOverlay != null)
+            if (overlay != null)
             {
-                _dustLayer = damageOverlay.gameObject.layer;
+                _dustLayer = overlay.gameObject.layer;
             }
         }
     }
@@ -1257,12 +1257,12 @@ public sealed class SlideMod : MelonMod
         }
         dir.Normalize();
 
-        Vector3 tempRot = Vector3.Cross(Vector3.up, dir);
-        if (tempRot.sqrMagnitude < 0.0001f)
+        Vector3 side = Vector3.Cross(Vector3.up, dir);
+        if (side.sqrMagnitude < 0.0001f)
         {
-            tempRot = Vector3.right;
+            side = Vector3.right;
         }
-        tempRot.Normalize();
+        side.Normalize();
 
         float dustSpread = 16f * Mathf.Deg2Rad;
         // A random angle in -16..+16 degrees around up.
@@ -1276,7 +1276,7 @@ public sealed class SlideMod : MelonMod
 
         pos += Vector3.up * 0.03f;
 
-        pos += tempRot * (UnityEngine.Random.value - 0.5f) * 0.03f;
+        pos += side * (UnityEngine.Random.value - 0.5f) * 0.03f;
 
         float dustMax = UnityEngine.Random.Range(0.5f, 0.7f);
 
@@ -1288,7 +1288,7 @@ public sealed class SlideMod : MelonMod
         dq.active = true;
         dq.life = 0f;
         dq.maxLife = dustMax;
-        dq.vel = tempRot * sign * lateral + randDir * backward + Vector3.down * drift;
+        dq.vel = side * sign * lateral + randDir * backward + Vector3.down * drift;
 
         float startS = UnityEngine.Random.Range(0.06f, 0.08f);
         float endS = UnityEngine.Random.Range(0.14f, 0.2f);
@@ -1485,7 +1485,7 @@ public sealed class SlideMod : MelonMod
     {
         avg = Color.white;
         RenderTexture tmp = null;
-        Texture2D atlas = null;
+        Texture2D readback = null;
         RenderTexture prev = null;
 
         try
@@ -1500,16 +1500,16 @@ public sealed class SlideMod : MelonMod
 
             prev = RenderTexture.active;
             RenderTexture.active = tmp;
-            atlas = new Texture2D(4, 4, TextureFormat.RGBA32, false);
-            atlas.ReadPixels(new Rect(0f, 0f, 4f, 4f), 0, 0);
-            atlas.Apply();
+            readback = new Texture2D(4, 4, TextureFormat.RGBA32, false);
+            readback.ReadPixels(new Rect(0f, 0f, 4f, 4f), 0, 0);
+            readback.Apply();
 
             float r = 0f, g = 0f, b = 0f, a = 0f;
             for (int y = 0; y < 4; y++)
             {
                 for (int x = 0; x < 4; x++)
                 {
-                    Color p = atlas.GetPixel(x, y);
+                    Color p = readback.GetPixel(x, y);
                     r += p.r;
                     g += p.g;
                     b += p.b;
@@ -1530,7 +1530,7 @@ public sealed class SlideMod : MelonMod
             // freed even after a failure.
             try { RenderTexture.active = prev; } catch { }
             if (tmp != null) RenderTexture.ReleaseTemporary(tmp);
-            if (atlas != null) UnityEngine.Object.Destroy(atlas);
+            if (readback != null) UnityEngine.Object.Destroy(readback);
         }
     }
 
@@ -1765,7 +1765,7 @@ public sealed class SlideMod : MelonMod
                 go.layer = _dustLayer;
             }
 
-            var dq = new DustCube()
+            var cube = new DustCube()
             {
                 go = go,
                 mat = mat,
@@ -1778,7 +1778,7 @@ public sealed class SlideMod : MelonMod
                 startScale = Vector3.one * 0.015f,
                 endScale = Vector3.one * 0.035f,
             };
-            _cubePool.Add(dq);
+            _cubePool.Add(cube);
         }
     }
 
@@ -1833,7 +1833,7 @@ public sealed class SlideMod : MelonMod
             go.layer = _dustLayer;
         }
 
-        var dq = new DustCube()
+        var cube = new DustCube()
         {
             go = go,
             mat = mat,
@@ -1846,8 +1846,8 @@ public sealed class SlideMod : MelonMod
             startScale = Vector3.one * 0.015f,
             endScale = Vector3.one * 0.035f,
         };
-        _cubePool.Add(dq);
-        return dq;
+        _cubePool.Add(cube);
+        return cube;
     }
 
     /// <summary>
@@ -1864,7 +1864,7 @@ public sealed class SlideMod : MelonMod
         EnsureDustCamera();
         BuildCubePool();
 
-        var dq = GetFreeDustCube();
+        var cube = GetFreeDustCube();
 
         Transform dirTransform = _body.DirectionTransform;
         Vector3 dir = dirTransform != null ? dirTransform.forward : Vector3.forward;
@@ -1875,12 +1875,12 @@ public sealed class SlideMod : MelonMod
         }
         dir.Normalize();
 
-        Vector3 tempRot = Vector3.Cross(Vector3.up, dir);
-        if (tempRot.sqrMagnitude < 0.0001f)
+        Vector3 side = Vector3.Cross(Vector3.up, dir);
+        if (side.sqrMagnitude < 0.0001f)
         {
-            tempRot = Vector3.right;
+            side = Vector3.right;
         }
-        tempRot.Normalize();
+        side.Normalize();
 
         Vector3 pos = _body.LocoBall != null ? _body.LocoBall.transform.position : _body.transform.position;
 
@@ -1888,7 +1888,7 @@ public sealed class SlideMod : MelonMod
 
         pos += Vector3.up * 0.02f;
 
-        pos += tempRot * (UnityEngine.Random.value - 0.5f) * 0.05f;
+        pos += side * (UnityEngine.Random.value - 0.5f) * 0.05f;
 
         float life = UnityEngine.Random.Range(0.36f, 0.52f);
 
@@ -1899,12 +1899,12 @@ public sealed class SlideMod : MelonMod
         float gravity = UnityEngine.Random.Range(0.25f, 0.4f);
         float hop = UnityEngine.Random.Range(0.08f, 0.16f);
 
-        dq.active = true;
-        dq.life = 0f;
-        dq.maxLife = life;
-        dq.vel = tempRot * sign * lateral + dir * backward + Vector3.down * gravity + Vector3.up * hop;
+        cube.active = true;
+        cube.life = 0f;
+        cube.maxLife = life;
+        cube.vel = side * sign * lateral + dir * backward + Vector3.down * gravity + Vector3.up * hop;
 
-        dq.angVel = new Vector3(
+        cube.angVel = new Vector3(
             UnityEngine.Random.Range(-360f, 360f),
             UnityEngine.Random.Range(-360f, 360f),
             UnityEngine.Random.Range(-360f, 360f)
@@ -1913,20 +1913,20 @@ public sealed class SlideMod : MelonMod
         float startQ = UnityEngine.Random.Range(0.012f, 0.018f);
         float endQ = UnityEngine.Random.Range(0.026f, 0.038f);
 
-        dq.startScale = Vector3.one * startQ;
-        dq.endScale = Vector3.one * endQ;
+        cube.startScale = Vector3.one * startQ;
+        cube.endScale = Vector3.one * endQ;
 
-        if (dq.go != null)
+        if (cube.go != null)
         {
-            dq.go.transform.position = pos;
-            dq.go.transform.rotation = UnityEngine.Random.rotationUniform;
-            dq.go.transform.localScale = dq.startScale;
-            dq.go.SetActive(true);
+            cube.go.transform.position = pos;
+            cube.go.transform.rotation = UnityEngine.Random.rotationUniform;
+            cube.go.transform.localScale = cube.startScale;
+            cube.go.SetActive(true);
         }
 
-        if (dq.mat != null)
+        if (cube.mat != null)
         {
-            SetDustTint(dq.mat, _cubeCurrentColor);
+            SetDustTint(cube.mat, _cubeCurrentColor);
         }
     }
 
@@ -2035,32 +2035,32 @@ public sealed class SlideMod : MelonMod
 
         for (int i = 0; i < _cubePool.Count; i++)
         {
-            var dq = _cubePool[i];
-            if (!dq.active || dq.go == null)
+            var cube = _cubePool[i];
+            if (!cube.active || cube.go == null)
             {
                 continue;
             }
 
-            dq.life += dt;
-            float t = dq.maxLife <= 0f ? 1f : dq.life / dq.maxLife;
+            cube.life += dt;
+            float t = cube.maxLife <= 0f ? 1f : cube.life / cube.maxLife;
             if (t >= 1f)
             {
-                dq.active = false;
-                dq.go.SetActive(false);
+                cube.active = false;
+                cube.go.SetActive(false);
                 continue;
             }
 
-            dq.go.transform.position += dq.vel * dt;
-            dq.go.transform.Rotate(dq.angVel * dt);
-            dq.go.transform.localScale = Vector3.Lerp(dq.startScale, dq.endScale, t);
+            cube.go.transform.position += cube.vel * dt;
+            cube.go.transform.Rotate(cube.angVel * dt);
+            cube.go.transform.localScale = Vector3.Lerp(cube.startScale, cube.endScale, t);
 
-            if (dq.mat != null)
+            if (cube.mat != null)
             {
                 float alpha = Mathf.Lerp(0.65f, 0f, t * 0.8f);
                 if (alpha < 0f) alpha = 0f;
-                var c = GetDustTint(dq.mat);
+                var c = GetDustTint(cube.mat);
                 c.a = alpha;
-                SetDustTint(dq.mat, c);
+                SetDustTint(cube.mat, c);
             }
         }
     }
@@ -2092,11 +2092,11 @@ public sealed class SlideMod : MelonMod
         {
             for (int i = 0; i < _cubePool.Count; i++)
             {
-                var dq = _cubePool[i];
-                if (dq.active && dq.go != null)
+                var cube = _cubePool[i];
+                if (cube.active && cube.go != null)
                 {
-                    dq.active = false;
-                    dq.go.SetActive(false);
+                    cube.active = false;
+                    cube.go.SetActive(false);
                 }
             }
         }
@@ -2137,16 +2137,16 @@ public sealed class SlideMod : MelonMod
         {
             for (int i = 0; i < _cubePool.Count; i++)
             {
-                var dq = _cubePool[i];
-                if (dq.go != null)
+                var cube = _cubePool[i];
+                if (cube.go != null)
                 {
-                    dq.go.SetActive(false);
-                    UnityEngine.Object.Destroy(dq.go);
+                    cube.go.SetActive(false);
+                    UnityEngine.Object.Destroy(cube.go);
                 }
 
-                if (dq.mat != null)
+                if (cube.mat != null)
                 {
-                    UnityEngine.Object.Destroy(dq.mat);
+                    UnityEngine.Object.Destroy(cube.mat);
                 }
             }
 
@@ -2393,12 +2393,12 @@ public sealed class SlideMod : MelonMod
         string found = ProbeSound(Path.Combine(modDir, relSlash));
         if (found != null) return found;
 
-        string support = Path.GetDirectoryName(modDir);
-        if (!string.IsNullOrEmpty(support))
+        string parentDir = Path.GetDirectoryName(modDir);
+        if (!string.IsNullOrEmpty(parentDir))
         {
-            found = ProbeSound(Path.Combine(support, relSlash));
+            found = ProbeSound(Path.Combine(parentDir, relSlash));
             if (found != null) return found;
-            found = ProbeSound(Path.Combine(support, name));
+            found = ProbeSound(Path.Combine(parentDir, name));
             if (found != null) return found;
         }
 
