@@ -1264,9 +1264,9 @@ public sealed class SlideMod : MelonMod
         }
         side.Normalize();
 
-        float dustSpread = 16f * Mathf.Deg2Rad;
+        float dustSpread = 16f;
         // A random angle in -16..+16 degrees around up.
-        float dustAngle = (UnityEngine.Random.value - 0.5f) * dustSpread * 2f * Mathf.Rad2Deg;
+        float dustAngle = (UnityEngine.Random.value - 0.5f) * dustSpread * 2f;
         Vector3 randDir = Quaternion.AngleAxis(dustAngle, Vector3.up) * dir;
         randDir = randDir.normalized;
 
@@ -1961,8 +1961,7 @@ public sealed class SlideMod : MelonMod
         float interval = !grounded ? 0.14f : speed > 7f ? 0.07f : speed > 4f ? 0.09f : 0.12f;
         float cubeInterval = !grounded ? 0.12f : speed > 7f ? 0.06f : speed > 4f ? 0.08f : 0.10f;
 
-        bool grounded2 = _body != null && _body.IsGrounded;
-        if (grounded2)
+        if (grounded)
         {
             _surfaceColorTimer += dt;
             if (_surfaceColorTimer > 0.15f)
@@ -1973,7 +1972,7 @@ public sealed class SlideMod : MelonMod
 
         // In the air no new dust is spawned and live particles are not updated; they hold still
         // until grounded again or the slide stops.
-        if (!grounded2)
+        if (!grounded)
         {
             return;
         }
@@ -2025,7 +2024,7 @@ public sealed class SlideMod : MelonMod
             {
                 // Quads fade from 0.5 alpha to zero at about 91% of their life. Cubes fade from
                 // 0.65 and end still partly visible.
-                float alpha = Mathf.Lerp(0.50f, 0f, t * 1.1f);
+                float alpha = Mathf.Lerp(_dustBaseColor.a, 0f, t * 1.1f);
                 if (alpha < 0f) alpha = 0f;
                 var c = GetDustTint(dq.mat);
                 c.a = alpha;
@@ -2056,7 +2055,7 @@ public sealed class SlideMod : MelonMod
 
             if (cube.mat != null)
             {
-                float alpha = Mathf.Lerp(0.65f, 0f, t * 0.8f);
+                float alpha = Mathf.Lerp(_cubeBaseColor.a, 0f, t * 0.8f);
                 if (alpha < 0f) alpha = 0f;
                 var c = GetDustTint(cube.mat);
                 c.a = alpha;
