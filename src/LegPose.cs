@@ -76,23 +76,23 @@ public static class LegPose
         // The right foot goes forward by front and sideways by side, then down by drop. The left
         // foot tucks under at 0.4 of side on the opposite side. For example, side=0.5 puts it 0.2
         // to the left, or 0.2 to the right when flip is set.
-        Vector3 apexR = o + fwd * front + right * (flip ? -side : side) - up * drop;
-        Vector3 apexL = o + fwd * underForward + right * (flip ? side * 0.4f : -side * 0.4f) - up * underDrop;
+        Vector3 footR = o + fwd * front + right * (flip ? -side : side) - up * drop;
+        Vector3 footL = o + fwd * underForward + right * (flip ? side * 0.4f : -side * 0.4f) - up * underDrop;
 
-        bool feetNode = writeMode == 1 || writeMode == 3;
-        bool isTargets = writeMode == 2 || writeMode == 3;
+        bool writeFeet = writeMode == 1 || writeMode == 3;
+        bool writeTargets = writeMode == 2 || writeMode == 3;
 
-        if (feetNode)
+        if (writeFeet)
         {
             // Tracking runs before the new write, so it measures whether the position written in
             // the previous call survived until now. On the first call after Reset, tracking is off
             // and nothing is counted.
             Track(ref _trackFeet, _rFoot, ref _wroteR, ref _feetHeld, ref _feetLost);
             Track(ref _trackFeet, _lFoot, ref _wroteL, ref _feetHeld, ref _feetLost);
-            _rFoot.position = apexR;
-            _lFoot.position = apexL;
-            _wroteR = apexR;
-            _wroteL = apexL;
+            _rFoot.position = footR;
+            _lFoot.position = footL;
+            _wroteR = footR;
+            _wroteL = footL;
             // Set only after the first write, so the next call has a real previous position to
             // compare against.
             _trackFeet = true;
@@ -110,14 +110,14 @@ public static class LegPose
         }
 
         // Target writes need both targets present, so a rig with one target gets neither written.
-        if (isTargets && _rTarget != null && _lTarget != null)
+        if (writeTargets && _rTarget != null && _lTarget != null)
         {
             Track(ref _trackTargets, _rTarget, ref _wroteRt, ref _targetsHeld, ref _targetsLost);
             Track(ref _trackTargets, _lTarget, ref _wroteLt, ref _targetsHeld, ref _targetsLost);
-            _rTarget.position = apexR;
-            _lTarget.position = apexL;
-            _wroteRt = apexR;
-            _wroteLt = apexL;
+            _rTarget.position = footR;
+            _lTarget.position = footL;
+            _wroteRt = footR;
+            _wroteLt = footL;
             _trackTargets = true;
         }
 
