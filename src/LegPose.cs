@@ -103,8 +103,7 @@ public static class LegPose
                 // last lift while the hint still holds it, so the lift does not add up frame by frame.
                 if ((_lHint.localPosition - _wroteLh).sqrMagnitude > Epsilon * Epsilon) _lHintRest = _lHint.localPosition;
                 _lHint.localPosition = _lHintRest;
-                Vector3 k = _lHint.position + up * hintLift;
-                _lHint.position = k;
+                _lHint.position += up * hintLift;
                 _wroteLh = _lHint.localPosition;
             }
         }
